@@ -18,6 +18,8 @@ using System.Reflection;
 using UnityEngine;
 using Il2Cpp;
 
+[assembly: MelonInfo(typeof(GrannyGModPhysics.GrannyBhop), "Granny GMod Physics", "2.4", null)]
+
 namespace GrannyGModPhysics
 {
     /// <summary>
