@@ -11,15 +11,11 @@ namespace MelonLoader
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
 
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
     }
 
