@@ -54,7 +54,7 @@ namespace UnityEngine
             w = q.W;
         }
 
-        private N.Quaternion Q => new N.Quaternion(x, y, z, w);
+        internal N.Quaternion Q => new N.Quaternion(x, y, z, w);
 
         public static Quaternion identity => new Quaternion(N.Quaternion.Identity);
 

@@ -151,7 +151,7 @@ namespace UnityEngine
         public Transform root => parent == null ? this : parent.root;
 
         private N.Matrix4x4 LocalToWorld =>
-            N.Matrix4x4.CreateScale(localScale) * N.Matrix4x4.CreateFromQuaternion(new N.Quaternion(localRotation.x, localRotation.y, localRotation.z, localRotation.w))
+            N.Matrix4x4.CreateScale(localScale) * N.Matrix4x4.CreateFromQuaternion(localRotation.Q)
             * N.Matrix4x4.CreateTranslation(localPosition) * (parent == null ? N.Matrix4x4.Identity : parent.LocalToWorld);
 
         public Vector3 position
