@@ -198,6 +198,11 @@ namespace GrannyGModPhysics
         /// ends rotation sets this false and re-enables the controller.
         /// </summary>
         private bool _isRotating;
+        /// <summary>
+        /// Set by a throw or freeze and cleared once the grab key is let go, so the held key does
+        /// not grab the same target again on the next frame.
+        /// </summary>
+        private bool _grabNeedsRelease;
 
         // Visuals
         private GameObject _beamCube;
@@ -353,13 +358,15 @@ namespace GrannyGModPhysics
             if (cam == null) return;
 
             bool isHolding = Input.GetKey(GrabKey) || Input.GetKey(KeyCode.Mouse2); 
+            if (!isHolding) _grabNeedsRelease = false;
             // A thrown enemy does not count as a target, so a new grab can start while it is still
             // flying.
             bool hasTarget = _grabbedRb != null || (_grabbedEnemyRoot != null && _enemyThrowTimer <= 0f);
 
             // TryGrabObject runs every frame while the key is held with no target, so sweeping the
-            // crosshair grabs the first thing it crosses.
-            if (isHolding && !hasTarget)
+            // crosshair grabs the first thing it crosses; after a throw or freeze the key must be
+            // let go first.
+            if (isHolding && !hasTarget && !_grabNeedsRelease)
             {
                 TryGrabObject(cam);
             }
@@ -405,10 +412,12 @@ namespace GrannyGModPhysics
                 if (Input.GetMouseButtonDown(0))
                 {
                     ReleaseObject(throwForward: true, forwardDir: cam.transform.forward);
+                    _grabNeedsRelease = true;
                 }
                 else if (Input.GetMouseButtonDown(1))
                 {
                     FreezeCurrentTarget();
+                    _grabNeedsRelease = true;
                 }
                 else
                 {
@@ -900,12 +909,12 @@ namespace GrannyGModPhysics
         }
 
         /// <summary>
-        /// Unions the bounds of every enabled renderer under the root; if there is none, it returns
-        /// a 0.5-unit box at the root's position.
+        /// Unions the bounds of every enabled renderer on an active object under the root; if there
+        /// is none, it returns a 0.5-unit box at the root's position.
         /// </summary>
         private Bounds GetObjectBounds(Transform root)
         {
-            var renders = root.GetComponentsInChildren(Il2CppInterop.Runtime.Il2CppType.From(typeof(Renderer)), true);
+            var renders = root.GetComponentsInChildren(Il2CppInterop.Runtime.Il2CppType.From(typeof(Renderer)), false);
             bool has = false;
             Bounds combined = new Bounds(root.position, Vector3.one * 0.5f);
 

@@ -61,9 +61,11 @@ public class PhysGunTests : HostTest
     {
         Run("20 G", "1 G Mouse0");
         Assert.Equal(new Vector3(0f, 0f, 28f), _host.Crate.velocity);
+        Run("5 G");
+        Assert.Equal(28f, _host.Crate.velocity.z);
         Assert.True(_host.Crate.useGravity);
 
-        Run("turn 90", "10 G", "1 G Mouse0", "10");
+        Run("1", "turn 90", "10 G", "1 G Mouse0", "10 G");
         Assert.False(_host.Agent.enabled);
         Assert.True(_host.Granny.position.x > 8f);
         Run("30");
@@ -75,11 +77,11 @@ public class PhysGunTests : HostTest
     [Fact]
     public void FreezeAndUnfreezeAPropAndAnEnemy()
     {
-        Run("20 G", "1 G Mouse1", "10");
+        Run("20 G", "1 G Mouse1", "10 G");
         Assert.True(_host.Crate.isKinematic);
         Assert.Equal(Vector3.zero, _host.Crate.velocity);
         Near(new Vector3(0f, 1.6f, 5.5f), _host.Crate.position);
-        Run("10 G");
+        Run("1", "10 G");
         Assert.False(_host.Crate.isKinematic);
         Assert.False(_host.Crate.useGravity);
 
