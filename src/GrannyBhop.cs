@@ -530,7 +530,7 @@ namespace GrannyGModPhysics
             // RaycastAll returns hits in no set order, so they are sorted nearest first.
             RaycastHit[] hits = Physics.RaycastAll(ray, MaxGrabDistance);
 
-            System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
 
             foreach (var hit in hits)
             {
@@ -571,7 +571,7 @@ namespace GrannyGModPhysics
 
                     // Takes the first agent found, including on inactive children, and disables it
                     // while held.
-                    var agentObj = enemyRoot.GetComponentInChildren(Il2CppInterop.Runtime.Il2CppType.From(typeof(UnityEngine.AI.NavMeshAgent)), true);
+                    var agentObj = enemyRoot.GetComponentInChildren(Il2CppType.From(typeof(UnityEngine.AI.NavMeshAgent)), true);
                     _grabbedEnemyAgent = agentObj != null ? agentObj.TryCast<UnityEngine.AI.NavMeshAgent>() : null;
                     if (_grabbedEnemyAgent != null)
                     {
@@ -583,7 +583,7 @@ namespace GrannyGModPhysics
                         if (!foundInFrozen) _enemyHadAgentEnabled = false;
                     }
 
-                    var animObj = enemyRoot.GetComponentInChildren(Il2CppInterop.Runtime.Il2CppType.From(typeof(Animator)), true);
+                    var animObj = enemyRoot.GetComponentInChildren(Il2CppType.From(typeof(Animator)), true);
                     _grabbedEnemyAnimator = animObj != null ? animObj.TryCast<Animator>() : null;
                     if (_grabbedEnemyAnimator != null)
                     {
@@ -604,7 +604,7 @@ namespace GrannyGModPhysics
                 if (hit.collider.isTrigger) continue;
 
                 // Looks for the nearest Rigidbody on the collider or one of its parents.
-                var rbObj = hit.collider.GetComponentInParent(Il2CppInterop.Runtime.Il2CppType.From(typeof(UnityEngine.Rigidbody)));
+                var rbObj = hit.collider.GetComponentInParent(Il2CppType.From(typeof(Rigidbody)));
                 Rigidbody rb = rbObj != null ? rbObj.TryCast<Rigidbody>() : null;
 
                 if (rb == null) continue;
@@ -661,14 +661,14 @@ namespace GrannyGModPhysics
 
             // The agent's own transform becomes the root that is moved, not the collider that was
             // hit.
-            var agentObj = hitTransform.GetComponentInParent(Il2CppInterop.Runtime.Il2CppType.From(typeof(UnityEngine.AI.NavMeshAgent)));
+            var agentObj = hitTransform.GetComponentInParent(Il2CppType.From(typeof(UnityEngine.AI.NavMeshAgent)));
             var agent = agentObj != null ? agentObj.TryCast<UnityEngine.AI.NavMeshAgent>() : null;
             if (agent != null)
             {
                 return agent.transform;
             }
 
-            var animObj = hitTransform.GetComponentInParent(Il2CppInterop.Runtime.Il2CppType.From(typeof(Animator)));
+            var animObj = hitTransform.GetComponentInParent(Il2CppType.From(typeof(Animator)));
             var anim = animObj != null ? animObj.TryCast<Animator>() : null;
             if (anim != null)
             {
@@ -852,10 +852,10 @@ namespace GrannyGModPhysics
             lineObj.name = name;
             if (parent != null) lineObj.transform.SetParent(parent);
 
-            var collider = lineObj.GetComponent(Il2CppInterop.Runtime.Il2CppType.From(typeof(Collider)));
+            var collider = lineObj.GetComponent(Il2CppType.From(typeof(Collider)));
             if (collider != null) UnityEngine.Object.Destroy(collider);
 
-            var renderObj = lineObj.GetComponent(Il2CppInterop.Runtime.Il2CppType.From(typeof(Renderer)));
+            var renderObj = lineObj.GetComponent(Il2CppType.From(typeof(Renderer)));
             if (renderObj != null)
             {
                 var renderer = renderObj.TryCast<Renderer>();
@@ -914,7 +914,7 @@ namespace GrannyGModPhysics
         /// </summary>
         private Bounds GetObjectBounds(Transform root)
         {
-            var renders = root.GetComponentsInChildren(Il2CppInterop.Runtime.Il2CppType.From(typeof(Renderer)), false);
+            var renders = root.GetComponentsInChildren(Il2CppType.From(typeof(Renderer)), false);
             bool has = false;
             Bounds combined = new Bounds(root.position, Vector3.one * 0.5f);
 
@@ -1051,12 +1051,12 @@ namespace GrannyGModPhysics
 
             if (_crawl == null)
             {
-                var obj = UnityEngine.Object.FindObjectOfType(Il2CppInterop.Runtime.Il2CppType.From(typeof(playerCrawl)));
+                var obj = UnityEngine.Object.FindObjectOfType(Il2CppType.From(typeof(playerCrawl)));
                 if (obj != null) _crawl = obj.TryCast<playerCrawl>();
             }
             if (_freeze == null)
             {
-                var obj = UnityEngine.Object.FindObjectOfType(Il2CppInterop.Runtime.Il2CppType.From(typeof(PlayerFreeze)));
+                var obj = UnityEngine.Object.FindObjectOfType(Il2CppType.From(typeof(PlayerFreeze)));
                 if (obj != null) _freeze = obj.TryCast<PlayerFreeze>();
             }
         }
